@@ -357,6 +357,7 @@ BrareDex.exe
                 }
                 // The returned entries are separated by '\0', which the caller splits on; decoding
                 // uses code page 1252.
+                System.Text.Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
                 result = System.Text.Encoding.GetEncoding(1252).GetString(bytes, 0, count);
             }
             catch(FileNotFoundException ) {

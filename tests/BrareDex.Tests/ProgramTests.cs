@@ -89,6 +89,15 @@ namespace BrareDex.Tests {
         }
 
         [Fact]
+        public void LooksUpKeyByNameInKeysIni() {
+            File.WriteAllText(Path.Combine(mFolder, "keys.ini"), $"[HMAC-Keys]\r\nFirst=\"FF5912D310FFEEDDCCBBAA99887766554433221100\"\r\nSecond=\"{HmacKey}\"\r\n");
+            Assert.Equal(Sign("/class", "C", "/key", HmacKey), Sign("/class", "C", "/ini", "keys.ini", "/keyName", "Second"));
+            var (exitCode, output) = Run("/class", "C", "/ini", "keys.ini", "/keyName", "Third", "/segmentInfo", Segments, "flash.bin");
+            Assert.Equal(256 - 10, exitCode);
+            Assert.Contains("contains no value for key with name 'Third'", output);
+        }
+
+        [Fact]
         public void ReportsMissingInputsAndUnusableKey() {
             var (exitCode, output) = Run("/class", "C", "/key", HmacKey, "flash.bin");
             Assert.Equal(256 - 5, exitCode);
