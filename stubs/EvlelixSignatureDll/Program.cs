@@ -61,10 +61,8 @@ namespace EvlelixSignatureDll {
             var blocks = new List<(ulong, byte[])>();
             ulong baseAddress = 0;
             foreach (var line in lines) {
-                if (line[0] != ':')
-                    throw Malformed(line);
                 // The checksum makes all bytes of a record add up to 0.
-                var record = DecodeRecord(line, 1, 5, 0);
+                var record = DecodeRecord(line, ':', 1, 5, 0);
                 switch (record[3]) {
                     case 0:
                         blocks.Add((baseAddress + (ulong)(record[1] << 8 | record[2]), record[4..^1]));
@@ -85,10 +83,8 @@ namespace EvlelixSignatureDll {
         static List<(ulong, byte[])> ReadMotorolaS(IEnumerable<string> lines) {
             var blocks = new List<(ulong, byte[])>();
             foreach (var line in lines) {
-                if (line.Length < 2 || line[0] != 'S')
-                    throw Malformed(line);
                 // The checksum makes all bytes of a record add up to 0xFF.
-                var record = DecodeRecord(line, 2, 1, 0xFF);
+                var record = DecodeRecord(line, 'S', 2, 1, 0xFF);
                 // S1, S2 and S3 carry data behind an address of 2, 3 and 4 bytes; other types are skipped.
                 int addressLength = line[1] - '0' + 1;
                 if (addressLength < 2 || addressLength > 4)
@@ -102,15 +98,11 @@ namespace EvlelixSignatureDll {
         }
 
         // The first byte of a record counts the bytes behind it, less the overhead of its type.
-        static byte[] DecodeRecord(string line, int hexStart, int overhead, int checksum) {
-            var record = Convert.FromHexString(line.Substring(hexStart));
+        static byte[] DecodeRecord(string line, char mark, int hexStart, int overhead, int checksum) {
+            var record = line.Length < hexStart || line[0] != mark ? Array.Empty<byte>() : Convert.FromHexString(line.Substring(hexStart));
             if (record.Length == 0 || record.Length != record[0] + overhead || (record.Sum(b => b) & 0xFF) != checksum)
-                throw Malformed(line);
+                throw new InvalidDataException($"Malformed record '{line}'.");
             return record;
-        }
-
-        static InvalidDataException Malformed(string line) {
-            return new InvalidDataException($"Malformed record '{line}'.");
         }
         #endregion
 
