@@ -323,11 +323,12 @@ BrareDex.exe
                 mLastError = $"File '{mKeysIniFile}' contains no value for key with name '{mSymbolicKeyName}' in section '{keyType}'.";
                 return -10;
             }
-            // Each section entry is "name=value"; entries without exactly one '=' are dropped, and
-            // the value has its first and last character removed, so a value must be wrapped in
-            // one character on each side (e.g. quotes). The first entry whose name matches the
-            // symbolic key name exactly (case-sensitive) wins.
-            var keyInfo = allKeyValues.Split('\0').Select(keyEntry => keyEntry.Split('=')).Where(values => values.Length == 2).Select(values => new SecurityKeyInfo(values[0], values[1].Substring(1, values[1].Length - 2), keyType)).ToList().Find(info => info.KeyName == mSymbolicKeyName);
+            // Each section entry is "name=value", split at the first '=' (base64 values end in '=');
+            // entries without '=' are dropped, and the value has its first and last character
+            // removed, so a value must be wrapped in one character on each side (e.g. quotes); a
+            // shorter value counts as empty. The first entry whose name matches the symbolic key
+            // name exactly (case-sensitive) wins.
+            var keyInfo = allKeyValues.Split('\0').Select(keyEntry => keyEntry.Split('=', 2)).Where(values => values.Length == 2).Select(values => new SecurityKeyInfo(values[0], values[1].Length < 2 ? string.Empty : values[1].Substring(1, values[1].Length - 2), keyType)).ToList().Find(info => info.KeyName == mSymbolicKeyName);
             if (keyInfo != null)
                 keyValue = keyInfo.KeyValue;
 

@@ -90,8 +90,11 @@ namespace BrareDex.Tests {
 
         [Fact]
         public void LooksUpKeyByNameInKeysIni() {
-            File.WriteAllText(Path.Combine(mFolder, "keys.ini"), $"[HMAC-Keys]\r\nFirst=\"FF5912D310FFEEDDCCBBAA99887766554433221100\"\r\nSecond=\"{HmacKey}\"\r\n");
+            // An empty entry stands before the keys, and the EdDSA key's base64 ends in '=' padding.
+            var edDsaKey = Convert.ToBase64String(PrivateKeyInfoFactory.CreatePrivateKeyInfo(new Ed25519PrivateKeyParameters(new SecureRandom())).GetEncoded());
+            File.WriteAllText(Path.Combine(mFolder, "keys.ini"), $"[HMAC-Keys]\r\nEmpty=\r\nFirst=\"FF5912D310FFEEDDCCBBAA99887766554433221100\"\r\nSecond=\"{HmacKey}\"\r\n[EdDSA-Keys]\r\nFirst=\"{edDsaKey}\"\r\n");
             Assert.Equal(Sign("/class", "C", "/key", HmacKey), Sign("/class", "C", "/ini", "keys.ini", "/keyName", "Second"));
+            Assert.Equal(Sign("/class", "CCCv2", "/key", edDsaKey), Sign("/class", "CCCv2", "/ini", "keys.ini", "/keyName", "First"));
             var (exitCode, output) = Run("/class", "C", "/ini", "keys.ini", "/keyName", "Third", "/segmentInfo", Segments, "flash.bin");
             Assert.Equal(256 - 10, exitCode);
             Assert.Contains("contains no value for key with name 'Third'", output);
